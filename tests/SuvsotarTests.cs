@@ -4,6 +4,9 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
+// The tests run mono, sh and xdotool, so Linux only
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
+
 // Runs the built Suvsotar.exe with mono and a folder of its own as HOME,
 // where Mono's CurrentUser registry and the profile folder then land.
 public class SuvsotarTests : IDisposable
